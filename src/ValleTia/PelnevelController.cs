@@ -1,0 +1,25 @@
+using selviren;
+using ValleTia;
+using Microsoft.AspNetCore.Mvc;
+using System.Threading.Tasks;
+using NetVips;
+
+namespace ValleTia;
+
+[ApiController]
+[Route("api/image")]
+public sealed class PelnevelController : ControllerBase
+{
+    private readonly selviren.ValleTia _stitcher;
+
+    public PelnevelController(selviren.ValleTia stitcher) => _stitcher = stitcher;
+
+    [HttpPost("generate")]
+    [Produces("image/png")]
+    public async Task<IActionResult> Generate([FromBody] GenerateRequest payload, CancellationToken ct)
+    {
+		string filePath = await _stitcher.CreateImageAsync(payload, ct);
+		
+		return PhysicalFile(filePath, "image/png");
+    }
+}
