@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using NetVips;
-using NetVips.Enums;
+using static NetVips.Enums;
 
 namespace selviren;
 

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Threading.Tasks;
 using NetVips;
-using NetVips.Enums;
+using static NetVips.Enums;
 
 namespace selviren;
 
