@@ -28,7 +28,7 @@ public class TileLoader
         {
             // access: Access.Sequential avoids reading all rows into RAM eagerly.
             return Image.NewFromFile(Path.Combine(_assetDir, name + ".png"),
-                                     access: Access.Sequential);
+                                     access: Access.Sequential).CopyMemory();
         }, ct);
 
         _cache.Set(name, image);
