@@ -45,9 +45,11 @@ public class GenerateTests : IClassFixture<WebApplicationFactory<Program>>
         => Assert.Equal(Colour(row, col), image.Getpoint(x, y));
 
     [Fact]
-    public async Task Generate_JoinsTiles_RowsDownColumnsAcross()
+    public async Task Generate_JoinsTiles_RowsDownColumnsAcross_AndLeavesNoTempFile()
     {
+        string[] before = Directory.GetFiles(Path.GetTempPath(), "mosaic-*.png");
         Image mosaic = Image.NewFromBuffer(await Png("B2:C4", Origin, Whole, 1));
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "mosaic-*.png").Except(before));
 
         Assert.Equal((3 * Tile, 2 * Tile), (mosaic.Width, mosaic.Height));
         for (int row = 0; row < 2; row++)

@@ -20,6 +20,6 @@ public sealed class PelnevelController : ControllerBase
     {
 		string filePath = await _stitcher.CreateImageAsync(payload, ct);
 		
-		return PhysicalFile(filePath, "image/png");
+		return File(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose), "image/png");
     }
 }
