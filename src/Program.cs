@@ -1,6 +1,4 @@
-using ValleTia;
 using selviren;
-using NetVips;
 
 StartServer(args);
 

@@ -1,8 +1,6 @@
 using selviren;
-using ValleTia;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
-using NetVips;
 
 namespace ValleTia;
 
